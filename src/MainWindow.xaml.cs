@@ -89,7 +89,7 @@ namespace CheckForUpdate2
             foreach (var file in Directory.GetFiles(sourceDir))
             {
                 string fileName = Path.GetFileName(file);
-                if (fileName.IndexOf("git", StringComparison.OrdinalIgnoreCase) >= 0) continue;
+                if (fileName.StartsWith(".git", StringComparison.OrdinalIgnoreCase)) continue;
                 string destFile = Path.Combine(targetDir, fileName);
                 try
                 {
@@ -97,7 +97,7 @@ namespace CheckForUpdate2
                 }
                 catch (UnauthorizedAccessException)
                 {
-
+                    throw;
                 }
 
 
