@@ -38,12 +38,12 @@ namespace CheckForUpdate2
                     string pathToExe = Path.Combine(targetDirectory, "StoriesApplication.exe");
                     if (File.Exists(pathToExe))
                     {
-                        var wordStartInfo = new ProcessStartInfo
+                        var startInfo = new ProcessStartInfo
                         {
                             FileName = pathToExe,
                             UseShellExecute = true
                         };
-                        Process.Start(wordStartInfo);
+                        Process.Start(startInfo);
                         Thread.Sleep(500);
                     }
                     else
