@@ -91,14 +91,7 @@ namespace CheckForUpdate2
                 string fileName = Path.GetFileName(file);
                 if (fileName.StartsWith(".git", StringComparison.OrdinalIgnoreCase)) continue;
                 string destFile = Path.Combine(targetDir, fileName);
-                try
-                {
-                    File.Copy(file, destFile, overwrite: true);
-                }
-                catch (UnauthorizedAccessException)
-                {
-                    throw;
-                }
+                File.Copy(file, destFile, overwrite: true);
 
 
 
